@@ -261,6 +261,25 @@ public static class Web
             settings.Save();
             return Results.Json(settings.Brand);
         });
+        // The page sends the picture's bytes; its type names the copy's extension.
+        app.MapPost("/api/brand/logo", async (HttpRequest req) =>
+        {
+            string? ext = (req.ContentType ?? "").Split(';')[0].Trim().ToLowerInvariant() switch
+            {
+                "image/png" => ".png", "image/jpeg" => ".jpg", "image/gif" => ".gif", "image/bmp" => ".bmp", "image/svg+xml" => ".svg", _ => null,
+            };
+            if (ext == null) return Results.Json(new { error = "png, jpeg, gif, bmp or svg" }, statusCode: 400);
+            var ms = new MemoryStream();
+            await req.Body.CopyToAsync(ms);
+            if (ms.Length == 0) return Results.Json(new { error = "empty picture" }, statusCode: 400);
+            Directory.CreateDirectory(Brand.BrandDir);
+            foreach (var f in Directory.GetFiles(Brand.BrandDir, "logo.*")) { try { File.Delete(f); } catch { } }
+            string file = Path.Combine(Brand.BrandDir, "logo" + ext);
+            await File.WriteAllBytesAsync(file, ms.ToArray());
+            settings.Brand.LogoFile = file;
+            settings.Save();
+            return Results.Json(settings.Brand);
+        });
         // "Preview screen look": the compositor plays the transition without persisting anything.
         app.MapPost("/api/brand/preview", () =>
         {

@@ -41,7 +41,7 @@ public class Ptp
     public uint NoData(ushort op, params uint[] prm) =>
         Resp(Send(SendRequest, p => { p.SetUnsignedIntegerValue(ref OpCode, op); p.SetIPortableDevicePropVariantCollectionValue(ref OpParams, Params(prm)); }));
 
-    public (uint response, byte[] data) Read(ushort op, params uint[] prm)
+    public (uint rc, byte[] data) Read(ushort op, params uint[] prm)
     {
         var rq = Send(StartRead, p => { p.SetUnsignedIntegerValue(ref OpCode, op); p.SetIPortableDevicePropVariantCollectionValue(ref OpParams, Params(prm)); });
         rq.GetStringValue(ref Context, out var ctx);

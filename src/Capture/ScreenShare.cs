@@ -145,7 +145,7 @@ public sealed class ScreenShare : IDisposable
         // The extended frame bounds exclude the invisible resize border GetWindowRect counts, so the shot
         // fills the visible picture. If DWM can't report them, the window rect is used
         // (DwmGetWindowAttribute(DWMWA_EXTENDED_FRAME_BOUNDS = 9)):
-        if (DwmGetWindowAttribute(h, 9, out var frame, Marshal.SizeOf<RECT>()) != 0) frame = r;
+        if (DwmGetWindowAttribute(h, 9, out RECT frame, Marshal.SizeOf<RECT>()) != 0) frame = r;
         int bw = r.Right - r.Left, bh = r.Bottom - r.Top;
         int fw = frame.Right - frame.Left, fh = frame.Bottom - frame.Top;
         // Up to 16384 px on a side is accepted; outside that, or at zero size, the previous
@@ -297,7 +297,7 @@ public sealed class ScreenShare : IDisposable
                 if (!IsWindowVisible(h) || IsIconic(h)) return true;
                 // 14 is DWMWA_CLOAKED; cloaked windows, such as those on other virtual desktops,
                 // are skipped.
-                if (DwmGetWindowAttribute(h, 14, out var cloaked, 4) == 0 && cloaked != 0) return true;   // DWMWA_CLOAKED
+                if (DwmGetWindowAttribute(h, 14, out int cloaked, 4) == 0 && cloaked != 0) return true;   // DWMWA_CLOAKED
                 var ex = GetWindowLong(h, -20);
                 // WS_EX_APPWINDOW overrides the tool-window, no-activate and owned filters below.
                 bool tabbed = (ex & 0x00040000) != 0;    // WS_EX_APPWINDOW
