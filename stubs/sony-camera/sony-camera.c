@@ -455,16 +455,6 @@ static DWORD set_prop(WORD code, const BYTE *d, DWORD n)
     Prop *p = prop(code);
     if (!p) return RC_PROP_UNSUPPORTED;
     if (!p->settable) return RC_ACCESS_DENIED;
-    /* The aperture is a stepper: a one-byte value moves it that many allowed stops. */
-    if (code == APERTURE && n == 1)
-    {
-        int i = 0;
-        while (i < p->nvals && p->vals[i] != p->cur) i++;
-        int j = i + (signed char)d[0];
-        if (i == p->nvals || j < 0 || j >= p->nvals) return RC_BAD_PROP_VALUE;
-        p->cur = p->vals[j];
-        return RC_OK;
-    }
     if (n != type_size(p->type)) return RC_BAD_PROP_FORMAT;
     LONGLONG v = get_val(d, n);
     if (p->type % 2 == 0) v &= n == 8 ? -1LL : (1LL << (n * 8)) - 1;  /* unsigned types */
@@ -498,7 +488,16 @@ static DWORD control(WORD code, const BYTE *d, DWORD n)
         if (!allowed(prop(code), v)) return RC_BAD_PROP_VALUE;
         prop(code)->cur = v;
         return RC_OK;
-    case APERTURE: return set_prop(code, d, n);
+    case APERTURE:
+    {
+        /* A stepper: the control moves it that many allowed stops. */
+        Prop *p = prop(code);
+        int i = 0;
+        while (i < p->nvals && p->vals[i] != p->cur) i++;
+        if (i == p->nvals || i + v < 0 || i + v >= p->nvals) return RC_BAD_PROP_VALUE;
+        p->cur = p->vals[i + v];
+        return RC_OK;
+    }
     }
     return RC_PROP_UNSUPPORTED;
 }
