@@ -326,9 +326,9 @@ static LONGLONG get_val(const BYTE *d, DWORD n)
     }
 }
 
-enum { RC_OK = 0x2001, RC_GENERAL = 0x2002, RC_NO_SESSION = 0x2003, RC_OP_UNSUPPORTED = 0x2005,
+enum { RC_OK = 0x2001, RC_NO_SESSION = 0x2003, RC_OP_UNSUPPORTED = 0x2005,
        RC_BAD_HANDLE = 0x2009, RC_PROP_UNSUPPORTED = 0x200A, RC_ACCESS_DENIED = 0x200F,
-       RC_BAD_PROP_FORMAT = 0x201B, RC_BAD_PROP_VALUE = 0x201C, RC_BAD_PARAMETER = 0x201D };
+       RC_BAD_PROP_FORMAT = 0x201B, RC_BUSY = 0x2019, RC_BAD_PROP_VALUE = 0x201C, RC_BAD_PARAMETER = 0x201D };
 enum { OP_DEVICE_INFO = 0x1001, OP_OBJECT_INFO = 0x1008, OP_OBJECT = 0x1009,
        SDIO_CONNECT = 0x9201, SDIO_EXT_INFO = 0x9202, SDIO_SET = 0x9205, SDIO_CONTROL = 0x9207, SDIO_ALL_PROPS = 0x9209 };
 enum { LIVE_VIEW = 0xFFFFC002, CAPTURED = 0xFFFFC001 };
@@ -562,7 +562,7 @@ static DWORD run(Session *s, WORD op, const DWORD *prm, DWORD np, const BYTE *in
             WCHAR path[MAX_PATH];
             DWORD len;
             BYTE *d = next_picture(path) ? read_file(path, &len) : NULL;
-            if (!d) return 0x2019;
+            if (!d) return RC_BUSY;
             wcscpy(live_path, path);
             put32(out, 16); put32(out, len); put32(out, 0); put32(out, 0);
             put_bytes(out, d, len);
