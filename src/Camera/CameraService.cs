@@ -202,7 +202,7 @@ public sealed class CameraService
 
     static string Answer(uint rc) => rc == SonyCamera.RespOk ? "OK" : $"camera refused (0x{rc:X4})";
 
-    string Missing() => dev == null ? "camera not connected" : "not supported by this camera";
+    string Missing() => Disabled ? "Sony USB is off (--no-usb)" : dev == null ? "camera not connected" : "not supported by this camera";
 
     public Task<string> SetValue(ushort code, long value)
     {
@@ -272,7 +272,7 @@ public sealed class CameraService
 
     public async Task<string> ApplyPreset(Preset p)
     {
-        if (dev == null) return "camera not connected";
+        if (dev == null) return Missing();
         var lines = new List<string>();
         // In order: the exposure mode decides what the later steps may set.
         foreach (var s in p.Steps)
