@@ -173,8 +173,8 @@ public sealed class Compositor
         (string, string) Rule(string id, string why) => s.FindScreen(id) != null ? (id, why) : ("", "");
         // Without a picture the face rules see nothing new, so their last answer is stale.
         if (noPicture) return Rule(r.NoSignal, "noSignal");
-        if (cover == "away" && r.LongAwayMinutes > 0 && r.LongAwayScreen != "" && awaySeconds >= r.LongAwayMinutes * 60.0)
-            return Rule(r.LongAwayScreen, "longAway");
+        if (cover == "away" && r.LongAwayMinutes > 0 && s.FindScreen(r.LongAwayScreen) != null && awaySeconds >= r.LongAwayMinutes * 60.0)
+            return (r.LongAwayScreen, "longAway");
         return cover switch
         {
             "stranger" => Rule(r.Stranger, "stranger"),
@@ -459,9 +459,6 @@ public sealed class Compositor
         using var font = new Font(Family, px, style, GraphicsUnit.Pixel);
         using var fmt = new StringFormat { Alignment = align, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisWord };
         if (rtl) fmt.FormatFlags |= StringFormatFlags.DirectionRightToLeft;
-        using var shadow = new SolidBrush(Color.FromArgb(140, 0, 0, 0));
-        float o = Math.Max(1, px / 24);
-        g.DrawString(text, font, shadow, new RectangleF(r.X + o, r.Y + o, r.Width, r.Height), fmt);
         g.DrawString(text, font, Brushes.White, r, fmt);
     }
 
