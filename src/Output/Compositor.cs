@@ -225,12 +225,12 @@ public sealed class Compositor
         bool havePic = needLive && DrawCamera(W, H);
         ShowingLive = cur.Id == "" && havePic;
 
-        using var g = Graphics.FromImage(frame);
-        if (!moving) { DrawLayer(g, cur, havePic, W, H); return; }
+        if (!moving) { DrawLayer(frame, cur, havePic, W, H); return; }
         using var a = new Bitmap(W, H, PixelFormat.Format24bppRgb);
         using var b = new Bitmap(W, H, PixelFormat.Format24bppRgb);
-        using (var ga = Graphics.FromImage(a)) DrawLayer(ga, prev, havePic, W, H);
-        using (var gb = Graphics.FromImage(b)) DrawLayer(gb, cur, havePic, W, H);
+        DrawLayer(a, prev, havePic, W, H);
+        DrawLayer(b, cur, havePic, W, H);
+        using var g = Graphics.FromImage(frame);
         Mix(g, a, b, transKind, (float)(p * p * (3 - 2 * p)), W, H);
     }
 
@@ -243,7 +243,9 @@ public sealed class Compositor
         prev.Dispose();
         prev = cur;
         cur = new Layer { Id = to, Frozen = to == "" ? null : Snapshot(W, H) };
-        transStart = cur.Since;
+        // Its background first (recolouring takes a while), so the transition plays from its start.
+        Prepare(cur, W, H);
+        transStart = Stopwatch.GetTimestamp();
         // Coming on: the new screen's transition; going back to live: the leaving screen's.
         transKind = TransitionOf(to != "" ? to : prev.Id);
     }
@@ -263,11 +265,13 @@ public sealed class Compositor
         lock (liveGate)
         {
             var bmp = live!;
-            using (var g = Graphics.FromImage(bmp))
-            {
-                g.CompositingMode = CompositingMode.SourceCopy;
-                g.DrawImage(pic, new Rectangle(ox, oy, pic.Width, pic.Height));
-            }
+            if (pic.Width == W && pic.Height == H) Copy(pic, bmp);
+            else
+                using (var g = Graphics.FromImage(bmp))
+                {
+                    g.CompositingMode = CompositingMode.SourceCopy;
+                    g.DrawImage(pic, new Rectangle(ox, oy, pic.Width, pic.Height));
+                }
             if (mirror) bmp.RotateFlip(RotateFlipType.RotateNoneFlipX);
             if (settings.HideAreasOn) cleanup.Apply(bmp, settings.HideAreas);
 
@@ -320,32 +324,52 @@ public sealed class Compositor
         }
     }
 
-    void DrawLayer(Graphics g, Layer l, bool havePic, int W, int H)
+    /// <summary>Same-size 24-bit pictures, row by row: GDI+ resamples even at 1:1, and slowly under Wine.</summary>
+    static unsafe void Copy(Bitmap from, Bitmap to)
+    {
+        var r = new Rectangle(0, 0, to.Width, to.Height);
+        var s = from.LockBits(r, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+        var d = to.LockBits(r, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+        for (int y = 0; y < r.Height; y++)
+            Buffer.MemoryCopy((byte*)s.Scan0 + y * (long)s.Stride, (byte*)d.Scan0 + y * (long)d.Stride, d.Stride, r.Width * 3);
+        from.UnlockBits(s); to.UnlockBits(d);
+    }
+
+    // The layer's screen, with its background made for its look, image and tint as they are now.
+    ScreenDef? Prepare(Layer l, int W, int H)
     {
         var s = settings.FindScreen(l.Id);
-        if (s == null) { DrawLive(g, havePic, W, H); return; }
+        if (s == null) return null;
         string key = BgKey(s);
         if (l.BgKey != key) { l.Bg?.Dispose(); l.Bg = Background(s, l.Frozen, W, H); l.BgKey = key; }
+        return s;
+    }
+
+    void DrawLayer(Bitmap target, Layer l, bool havePic, int W, int H)
+    {
+        var s = Prepare(l, W, H);
+        if (s == null) { DrawLive(target, havePic, W, H); return; }
         if (l.Bg == null)
-            lock (liveGate) DrawScreen(g, s, null, liveValid ? live : l.Frozen, W, H, Since(l.Since));
-        else DrawScreen(g, s, l.Bg, null, W, H, Since(l.Since));
+            lock (liveGate) DrawScreen(target, s, null, liveValid ? live : l.Frozen, Since(l.Since));
+        else DrawScreen(target, s, l.Bg, null, Since(l.Since));
     }
 
     /// <summary>The live camera, with the shared screen beside it (or it beside the shared screen).</summary>
-    void DrawLive(Graphics g, bool havePic, int W, int H)
+    void DrawLive(Bitmap target, bool havePic, int W, int H)
     {
         var sh = settings.Share;
         float aspect = 0;
         bool share = sh.On && Sharer != null && Sharer.Ready(out aspect);
-        var full = new Rectangle(0, 0, W, H);
-        g.Clear(Color.Black);
+        if (havePic && !(share && sh.Swap)) lock (liveGate) Copy(live!, target);
+        using var g = Graphics.FromImage(target);
         if (share && sh.Swap)
         {
             // The shared picture fills the frame, its own shape kept.
+            g.Clear(Color.Black);
             float k = Math.Min(W / aspect, H);
             Sharer!.DrawTo(g, Rect((W - k * aspect) / 2, (H - k) / 2, k * aspect, k), null);
         }
-        else if (havePic) lock (liveGate) g.DrawImage(live!, full);
+        else if (!havePic) g.Clear(Color.Black);
         if (!share) return;
 
         var box = ShareBox(sh, W, H, sh.Swap ? W / (float)H : aspect);
@@ -413,11 +437,13 @@ public sealed class Compositor
     }
 
     /// <summary>A screen over its background: title, subtitle, timer, clock and brand.</summary>
-    void DrawScreen(Graphics g, ScreenDef s, Bitmap? bg, Bitmap? live, int W, int H, double seconds)
+    void DrawScreen(Bitmap target, ScreenDef s, Bitmap? bg, Bitmap? live, double seconds)
     {
+        int W = target.Width, H = target.Height;
         var full = new Rectangle(0, 0, W, H);
-        if (bg != null) g.DrawImage(bg, full);
-        else if (live != null)
+        if (bg != null) Copy(bg, target);
+        using var g = Graphics.FromImage(target);
+        if (bg == null && live != null)
         {
             // "blur": the live picture, shrunk hard and stretched back.
             using var small = new Bitmap(Math.Max(4, W / 24), Math.Max(4, H / 24), PixelFormat.Format24bppRgb);
@@ -429,7 +455,7 @@ public sealed class Compositor
             using var shade = new SolidBrush(Color.FromArgb(90, 0, 0, 0));
             g.FillRectangle(shade, full);
         }
-        else g.Clear(Color.FromArgb(30, 30, 30));
+        else if (bg == null) g.Clear(Color.FromArgb(30, 30, 30));
 
         g.TextRenderingHint = TextRenderingHint.AntiAlias;
         g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -522,7 +548,7 @@ public sealed class Compositor
         using var frozen = Snapshot(w, h);
         using var bg = Background(s, frozen, w, h);
         using var bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb);
-        using (var g = Graphics.FromImage(bmp)) DrawScreen(g, s, bg, frozen, w, h, 0);
+        DrawScreen(bmp, s, bg, frozen, 0);
         return Jpeg(bmp, 85);
     }
 
