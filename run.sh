@@ -23,7 +23,9 @@ for s in stubs/*/build.sh; do bash "$s" || { echo "failed: $s"; exit 1; }; done
 # A Wine prefix with fonts that have the Arabic letters the screens and tray use, and the Sony
 # camera stand-in registered where COM looks for it.
 prefix() {
-  export WINEPREFIX=$1 WINEDEBUG=-all
+  # .NET's W^X double mapping of code memory crashes under Wine 8 after a minute or two
+  # ("Internal CLR error" while freeing dynamic methods); Windows needs no such setting.
+  export WINEPREFIX=$1 WINEDEBUG=-all DOTNET_EnableWriteXorExecute=0
   if [ ! -f "$WINEPREFIX/system.reg" ]; then
     mkdir -p "$WINEPREFIX" && wineboot -i >/dev/null 2>&1
     for f in "Segoe UI" "Microsoft Sans Serif" "Arial" "Tahoma"; do
