@@ -33,6 +33,8 @@ prefix() {
     done
   fi
   bash stubs/sony-camera/build.sh register
+  # The wineserver these started has no display; the program's must start with Xvfb's.
+  wineserver -w
 }
 
 case $what in
@@ -41,7 +43,8 @@ test)
   dotnet publish tests/MelveVo.Tests/MelveVo.Tests.csproj -c Release -v q -nologo || exit 1
   prefix "$(mktemp -d)/wine"
   log=$(mktemp)
-  xvfb-run -a wine "$out/MelveVo.Tests.exe" > "$log" 2>&1
+  # A test run that hangs is ended rather than left to block CI.
+  timeout 1800 xvfb-run -a wine "$out/MelveVo.Tests.exe" > "$log" 2>&1
   rc=$?
   cat "$log"
   wineserver -k 2>/dev/null
