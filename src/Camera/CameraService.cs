@@ -29,7 +29,7 @@ public sealed class CameraService
     // Choose, SetEnabled and RetryNow wake the thread so they act at once, not at its next pass.
     readonly AutoResetEvent wake = new(false);
 
-    const ushort Int8 = 1, Int16 = 3, UInt16 = 4;
+    const ushort Int8 = 1, UInt16 = 4;
     // Sony buttons take 2 for down and 1 for up.
     const long Down = 2, Up = 1;
 
@@ -224,7 +224,7 @@ public sealed class CameraService
         if (p == null) return Task.FromResult(Missing());
         // These move one notch per call (+1 / -1) instead of taking a value.
         if (PropNames.Steppers.Contains(code))
-            return Use(c => Answer(c.Control(code, Int16, Math.Sign(dir))));
+            return Use(c => Answer(c.Control(code, Int8, Math.Sign(dir))));
         if (p.Options.Count == 0) return Task.FromResult("no values to step through");
         int i = p.Options.IndexOf(p.Value);
         int j = i < 0 ? (dir > 0 ? 0 : p.Options.Count - 1) : i + Math.Sign(dir);
