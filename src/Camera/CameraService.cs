@@ -212,7 +212,10 @@ public sealed class CameraService
         return Use(c =>
         {
             uint rc = c.SetProp(code, p.Type, value);
-            return rc == SonyCamera.RespOk ? PropNames.Show(code, value) : Answer(rc);
+            if (rc != SonyCamera.RespOk) return Answer(rc);
+            // Fresh at once, so a step or a preset step right after starts from the new value.
+            Props = c.GetAllProps();
+            return PropNames.Show(code, value);
         });
     }
 
@@ -224,7 +227,12 @@ public sealed class CameraService
         if (p == null) return Task.FromResult(Missing());
         // These move one notch per call (+1 / -1) instead of taking a value.
         if (PropNames.Steppers.Contains(code))
-            return Use(c => Answer(c.Control(code, Int8, Math.Sign(dir))));
+            return Use(c =>
+            {
+                uint rc = c.Control(code, Int8, Math.Sign(dir));
+                if (rc == SonyCamera.RespOk) Props = c.GetAllProps();
+                return Answer(rc);
+            });
         if (p.Options.Count == 0) return Task.FromResult("no values to step through");
         int i = p.Options.IndexOf(p.Value);
         int j = i < 0 ? (dir > 0 ? 0 : p.Options.Count - 1) : i + Math.Sign(dir);

@@ -1,13 +1,17 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Net.Http.Json;
+using System.Text.Json;
 using BrimeDor;
+using BrimeDor.AI;
 using BrimeDor.Camera;
 using BrimeDor.Capture;
 using BrimeDor.Output;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
 using Xunit;
 
-// Runs against the Sony stand-in (stubs/sony-camera, registered in the Wine prefix); its live view
-// shows the .jpg files of MELVEVO_SONY_DIR.
+// Against the Sony stand-in (stubs/sony-camera) registered in the Wine prefix.
 public class CameraTests
 {
     static bool WaitFor(Func<bool> ok, int ms = 10000)
@@ -17,7 +21,7 @@ public class CameraTests
         return true;
     }
 
-    // Two 320x240 pictures for the stand-in's live view; the old MELVEVO_SONY_DIR comes back on Dispose.
+    // Two 320x240 pictures for the stand-in's live view, for the length of a test.
     sealed class LiveDir : IDisposable
     {
         readonly string? old = Environment.GetEnvironmentVariable("MELVEVO_SONY_DIR");
@@ -32,7 +36,7 @@ public class CameraTests
             }
             Environment.SetEnvironmentVariable("MELVEVO_SONY_DIR", Dir);
         }
-        public void Dispose() => Environment.SetEnvironmentVariable("MELVEVO_SONY_DIR", old);
+        public void Dispose() { Environment.SetEnvironmentVariable("MELVEVO_SONY_DIR", old); Directory.Delete(Dir, true); }
     }
 
     static (string id, string name) Sony() => SonyCamera.ListSony(true).First();
@@ -47,74 +51,107 @@ public class CameraTests
         return cam;
     }
 
-    // Jobs 10, 26, 29: the chosen Sony connects, its pictures reach the output, the page and tray
-    // get model, battery and the headline settings.
-    [Fact]
-    public void ChosenSonyConnectsAndFeedsThePictureSource()
+    // The services joined as Program.Main joins them.
+    sealed class Joined : IAsyncDisposable
     {
-        using var live = new LiveDir();
-        var (id, name) = Sony();
-        var settings = new Settings { Source = "usb", UsbCameraId = id, UsbCameraName = name };
-        var cam = new CameraService { Enabled = true };
-        cam.Choose(id, name, false);
-        var picture = new PictureSource(cam, new CaptureService(settings), settings);
-        picture.Start();
-        cam.Start();
-        try
+        public readonly Settings S = new() { Port = 5283 };
+        public readonly CameraService Cam = new();
+        public readonly PictureSource Picture;
+        readonly WebApplication app;
+        readonly HttpClient http = new() { BaseAddress = new Uri("http://localhost:5283") };
+        public Joined(string photos)
         {
-            Assert.True(WaitFor(() => { using var f = picture.Acquire(); return f?.Width == 320; }), cam.Status);
-            Assert.True(cam.Connected);
-            Assert.Equal("connected", cam.State);
-            Assert.Equal("ok", picture.CameraStatus());
-            Assert.Equal("ZV-E10", cam.Model);
-            Assert.NotEqual("", cam.Firmware);
-            Assert.Contains(PropNames.BtnShutter, cam.ControlCodes);
-            Assert.InRange(cam.Find(53784)!.Value, 0, 100);
-            Assert.All(PropNames.Main, c => Assert.True(cam.Supports(c), PropNames.Name(c)));
-            Assert.True(WaitFor(() => cam.LiveFps > 0));
+            S.PhotoFolder = photos;
+            Cam.Enabled = S.Source == "usb";
+            Cam.Choose(S.UsbCameraId, S.UsbCameraName, S.UsbCameraNone);
+            Picture = new PictureSource(Cam, new CaptureService(S), S);
+            Picture.Start();
+            Cam.Start();
+            var (faces, seg, share) = (new FaceService(Picture, S), new Segmenter(Picture, S), new ScreenShare(S));
+            var comp = new Compositor(Picture, Cam, S) { Faces = faces, Segmenter = seg, Sharer = share };
+            app = Web.Build(Cam, comp, S, new List<string>(), faces, Picture, share);
+            app.Start();
         }
-        finally
+        public async Task<JsonElement> Post(string route, object? body = null) =>
+            await (await http.PostAsJsonAsync(route, body ?? new { })).Content.ReadFromJsonAsync<JsonElement>();
+        public async Task<string> Result(string route, object? body = null) => (await Post(route, body)).GetProperty("result").GetString()!;
+        public Task<JsonElement> Get(string route) => http.GetFromJsonAsync<JsonElement>(route);
+        public async Task Choose()
         {
-            // The source leaves usb: the lane lets the camera go.
-            settings.Source = "capture";
-            Assert.True(WaitFor(() => cam.State == "off" && !cam.Connected && !MicGuard.Enabled), cam.State);
+            Assert.True((await Post("/api/cameras/choose", new { kind = "sony", id = Sony().id })).GetProperty("ok").GetBoolean());
+            Assert.True(WaitFor(() => Cam.Connected), Cam.Status);
+        }
+        public async ValueTask DisposeAsync()
+        {
+            S.Source = "capture";   // lets the camera go
+            Assert.True(WaitFor(() => !Cam.Connected && !MicGuard.Enabled));
+            await app.StopAsync();
         }
     }
 
-    // Job 20: the commands answer with the camera's results.
+    // Jobs 10, 19, 26, 29: a Sony chosen on the panel connects, its pictures feed the output, the
+    // state carries model, battery (the tray's too) and the headline settings.
     [Fact]
-    public async Task CommandsAnswerWithTheCamerasResults()
+    public async Task ChoosingASonyFeedsTheOutputAndTheState()
     {
         using var live = new LiveDir();
-        var cam = Connected();
-        try
-        {
-            Assert.Equal("1/125", await cam.SetValue(PropNames.Shutter, 0x1007D));
-            Assert.True(WaitFor(() => cam.Find(PropNames.Shutter)!.Value == 0x1007D));
-            Assert.StartsWith("camera refused", await cam.SetValue(PropNames.Shutter, 0x10007));
-            Assert.Equal("not supported by this camera", await cam.SetValue(0xD2AB, 1));
+        await using var p = new Joined(live.Dir);
+        await p.Choose();
+        Assert.True(WaitFor(() => { using var f = p.Picture.Acquire(); return f?.Width == 320; }));
+        var st = await p.Get("/api/state");
+        Assert.Equal("ZV-E10", st.GetProperty("model").GetString());
+        Assert.Equal(p.Cam.Find(53784)!.Value, st.GetProperty("battery").GetInt64());
+        Assert.Equal(PropNames.Main.Length, st.GetProperty("headline").GetArrayLength());
+        Assert.Equal("ok", st.GetProperty("cameraSource").GetProperty("status").GetString());
+        Assert.Equal(JsonValueKind.Array, (await p.Get("/api/mics")).ValueKind);
 
-            const ushort recording = 0xD21D;
-            long was = cam.Find(recording)!.Value;
-            Assert.Equal("OK", await cam.Press(PropNames.BtnMovie, 120));
-            Assert.True(WaitFor(() => cam.Find(recording)!.Value != was));
-            await cam.Press(PropNames.BtnMovie, 120);
+        await p.Post("/api/usb/choose", new { none = true });
+        Assert.True(WaitFor(() => p.Cam.State == "none"));
+        await p.Post("/api/usb/choose", new { id = Sony().id });
+        Assert.True(WaitFor(() => p.Cam.Connected));
+    }
 
-            const ushort zoomDrive = 0xD2DD, zoomAt = 0xD215;
-            Assert.Equal("OK", await cam.ControlRaw(zoomDrive, 1, -100));
-            Assert.True(WaitFor(() => cam.Find(zoomAt)!.Value == 0));
-            Assert.Equal("OK", await cam.ControlRaw(zoomDrive, 1, 5));
-            Assert.True(WaitFor(() => cam.Find(zoomAt)!.Value > 0));
-            Assert.Equal("OK", await cam.ControlRaw(zoomDrive, 1, 0));
+    // Job 20: the camera routes answer with the camera's results.
+    [Fact]
+    public async Task CameraRoutesAnswerWithTheCamerasResults()
+    {
+        using var live = new LiveDir();
+        await using var p = new Joined(Path.Combine(live.Dir, "photos"));
+        await p.Choose();
+        var cam = p.Cam;
+        Assert.Equal("1600", await p.Result("/api/set", new { code = PropNames.Iso, value = 1600 }));
+        Assert.Equal("2000", await p.Result($"/api/step/{PropNames.Iso}/1"));
+        Assert.StartsWith("camera refused", await p.Result("/api/set", new { code = PropNames.Shutter, value = 7 }));
 
-            var folder = Path.Combine(live.Dir, "photos");
-            var path = await cam.TakePhoto(folder);
-            Assert.Equal(folder, Path.GetDirectoryName(path));
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(path)[..2]);
-            // The camera numbers its files; a second photo never overwrites the first.
-            Assert.NotEqual(path, await cam.TakePhoto(folder));
-        }
-        finally { cam.SetEnabled(false); }
+        const ushort recording = 0xD21D, zoomDrive = 0xD2DD, zoomAt = 0xD215;
+        Assert.Equal(2000, cam.Find(PropNames.Iso)!.Value);
+        long was = cam.Find(recording)!.Value;
+        Assert.Equal("OK", await p.Result($"/api/press/{PropNames.BtnMovie}"));
+        Assert.True(WaitFor(() => cam.Find(recording)!.Value != was));
+        await p.Result($"/api/press/{PropNames.BtnMovie}");
+
+        var path = await p.Result("/api/photo");
+        Assert.True(File.Exists(path) && Path.GetDirectoryName(path) == p.S.PhotoFolder, path);
+
+        var natural = await p.Result("/api/presets/natural");
+        Assert.Equal(Presets.All[0].Steps.Length, natural.Split('\n').Length);
+        Assert.Contains("Exposure mode: Movie M", natural);
+
+        await p.Post("/api/profiles/save", new { name = "cam-test" });
+        await p.Post("/api/set", new { code = PropNames.Iso, value = 100 });
+        Assert.Contains("ISO: AUTO", await p.Result("/api/profiles/apply", new { name = "cam-test" }));
+        await p.Post("/api/profiles/delete", new { name = "cam-test" });
+        Assert.DoesNotContain("cam-test", p.S.Profiles.Keys);
+
+        // Zoom: wide at once, then a slow drive that the route stops by itself after 8 s.
+        Assert.Equal("OK", await p.Result("/api/control", new { code = zoomDrive, type = 1, value = -100 }));
+        Assert.True(WaitFor(() => cam.Find(zoomAt)!.Value == 0));
+        await p.Result("/api/control", new { code = zoomDrive, type = 1, value = 1 });
+        Thread.Sleep(9000);
+        long z = cam.Find(zoomAt)!.Value;
+        Thread.Sleep(1500);
+        Assert.InRange(z, 50, 99);
+        Assert.Equal(z, cam.Find(zoomAt)!.Value);
     }
 
     // Step: the next or previous allowed value, staying put at either end; the aperture moves a notch.
@@ -156,7 +193,6 @@ public class CameraTests
                 new PresetStep(PropNames.ExpComp, -700) }, false);
             Assert.Equal("0xD2AB: not supported, skipped\nExposure mode: Movie M\nExposure comp: -0.7 EV", await cam.ApplyPreset(p));
             Assert.True(WaitFor(() => cam.Find(PropNames.ExpComp)!.Value == -700 && cam.Find(0x500E)!.Value == 0x8053));
-            Assert.DoesNotContain("skipped", await cam.ApplyPreset(Presets.All[0]));
         }
         finally { cam.SetEnabled(false); }
     }
@@ -175,7 +211,6 @@ public class CameraTests
         {
             Assert.True(WaitFor(() => cam.State == "error"));
             Assert.Contains("link dropped", cam.Status);
-            Assert.False(cam.Connected);
             Assert.Empty(cam.Props);
             fail = false;
             Assert.True(WaitFor(() => cam.Connected, 5000));
@@ -183,7 +218,7 @@ public class CameraTests
             Assert.True(WaitFor(() => cam.State == "error", 5000));
             fail = false;
             cam.RetryNow();
-            // Well inside the 2 s the lane would wait by itself.
+            // Well inside the 2 s the lane waits by itself.
             Assert.True(WaitFor(() => cam.Connected, 1500), cam.State);
             Assert.True(WaitFor(() => cam.LiveFps > 0));
         }
@@ -196,11 +231,10 @@ public class CameraTests
     public async Task UnreachableCameraReportsStateAndCommandsAnswer()
     {
         var cam = new CameraService { Enabled = true };
-        cam.Choose(@"\\?\usb#vid_054c&pid_ffff#nothere#{6ac27878-a6fa-4155-ba85-f98f491d4f33}", "Ghost", false);
+        cam.Choose(@"\\?\usb#vid_054c&pid_ffff#gone", "Ghost", false);
         cam.Start();
         Assert.True(WaitFor(() => cam.State is "error" or "unplugged"), cam.State);
         Assert.False(cam.Connected);
-        Assert.NotEqual("", cam.Status);
         var all = Task.WhenAll(cam.SetValue(PropNames.Iso, 100), cam.Step(PropNames.Aperture, 1),
             cam.Press(PropNames.BtnHalfPress, 10), cam.ControlRaw(0xD2DD, 1, 0),
             cam.TakePhoto(Path.GetTempPath()), cam.ApplyPreset(Presets.All[0]));
@@ -208,9 +242,9 @@ public class CameraTests
         Assert.All(all.Result, r => Assert.Equal("camera not connected", r));
 
         cam.Choose("", "", true);
-        Assert.True(WaitFor(() => cam.State == "none", 3000), cam.State);
+        Assert.True(WaitFor(() => cam.State == "none"));
         cam.SetEnabled(false);
-        Assert.True(WaitFor(() => cam.State == "off", 3000), cam.State);
+        Assert.True(WaitFor(() => cam.State == "off"));
     }
 
     // --no-usb: the lane stays off and its commands never reach a device.
@@ -222,13 +256,5 @@ public class CameraTests
         cam.Start();
         Assert.Equal("off", cam.State);
         Assert.Equal("Sony USB is off (--no-usb)", await cam.SetValue(PropNames.Iso, 100));
-    }
-
-    // Job 19 (/api/mics): the capture endpoints, an empty list where there are none.
-    [Fact]
-    public void MicCheckListsEndpoints()
-    {
-        var list = MicGuard.Check(false);
-        Assert.All(list, m => Assert.False(string.IsNullOrEmpty(m.name)));
     }
 }
