@@ -133,7 +133,7 @@ document.addEventListener('change', async e => {
   const v = el.type === 'checkbox' ? el.checked
     : el.type === 'range' || el.type === 'number' || 'num' in el.dataset ? +el.value : el.value;
   if (url.endsWith('/')) return post(url + v);
-  if (f === 'size') { const [w, hh] = v.split('x').map(Number); return post(url, { width: w, height: hh }); }
+  if (f === 'wh') { const [w, hh] = v.split('x').map(Number); return post(url, { width: w, height: hh }); }
   const j = await post(url, { [f]: v });
   if (url === '/api/folders' && j && j[f] !== v) show(`No such folder: ${v}`, true);
 });
