@@ -3,6 +3,7 @@ using BrimeDor;
 using BrimeDor.AI;
 using BrimeDor.Camera;
 using BrimeDor.Capture;
+using BrimeDor.Output;
 using Xunit;
 
 // Face AI, its cover rules and the person matte, joined as Program joins them, fed by the capture
@@ -33,13 +34,14 @@ public class FaceTests
             capture.Start(); Faces.Start();
         }
 
-        // A 640x360 grey picture with 60 px markers; analysed at 960 wide, so 1.5 times bigger.
+        // A 640x360 grey striped picture with 60 px markers; analysed at 960 wide, so 1.5 times bigger.
         public void Show(params (Color c, int x, int y)[] marks)
         {
             using var b = new Bitmap(640, 360);
             using (var g = Graphics.FromImage(b))
             {
                 g.Clear(Color.Gray);
+                for (int x = 0; x < 640; x += 8) g.FillRectangle(Brushes.Black, x, 0, 4, 360);
                 foreach (var m in marks) using (var br = new SolidBrush(m.c)) g.FillRectangle(br, m.x, m.y, 60, 60);
             }
             string tmp = Path.Combine(dir, "next.tmp");
@@ -131,19 +133,39 @@ public class FaceTests
         Assert.True((DateTime.UtcNow - gone).TotalSeconds > 1, "not before AwayDelay");
     }
 
-    [Fact]
-    public void Job34_MatteIsTheMarkedRegion()
+    // Mean brightness step between neighbours along a row of the output's preview: the stripes' edges.
+    static int Edges(Compositor c, int y, int x0, int x1)
     {
-        using var rig = new Rig(fx => { fx.Background = "blur"; }, (Me, 100, 100));
+        using var b = new Bitmap(new MemoryStream(c.PreviewJpeg!));
+        return (int)Enumerable.Range(x0, x1 - x0).Average(x => Math.Abs(b.GetPixel(x + 1, y).GetBrightness() - b.GetPixel(x, y).GetBrightness()) * 255);
+    }
+
+    [Fact]
+    public void Job34_MatteIsTheMarkedRegion_TheRestBlurs()
+    {
+        using var rig = new Rig(fx => { }, (Me, 100, 100));
+        rig.S.Width = 640; rig.S.Height = 360; rig.S.Fps = 10;
         var seg = new Segmenter(rig.Pic, rig.S);
         seg.Start();
+        var comp = new Compositor(rig.Pic, new CameraService { Disabled = true }, rig.S) { Faces = rig.Faces, Segmenter = seg };
+        seg.CameraVisible = () => comp.ShownId == "";
+        comp.Start();
+        Wait(() => comp.PreviewJpeg != null && rig.Pic.HasPicture && comp.ShownId == "", "live output");
+        Thread.Sleep(300);
+        Assert.True(Edges(comp, 300, 300, 340) > 20, "sharp stripes");
+
+        rig.S.Effects.Background = "blur";
         Wait(() => seg.Ready && seg.Current != null, "matte");
         var m = seg.Current!;
         // 640x360 into the default 512x288 matte: the marker covers 80..128.
         Assert.Equal((512, 288), (m.W, m.H));
         Assert.True(m.Data[104 * 512 + 104] > 0.99f && m.Data[200 * 512 + 300] < 0.01f && m.Data[104 * 512 + 140] < 0.01f);
+        Wait(() => Edges(comp, 300, 300, 340) < 4, "the room blurs");
+        using (var b = new Bitmap(new MemoryStream(comp.PreviewJpeg!)))
+            Assert.True(b.GetPixel(104, 130) is { R: > 230, G: < 20 }, "the marker stays sharp");
         rig.S.Effects.Background = "none";
         Wait(() => seg.Current == null, "matte dropped when blur is off");
+        rig.S.Source = "usb"; rig.S.Width = 320; rig.S.Height = 180; rig.S.Fps = 1; comp.Restart();
     }
 
     [Fact]
