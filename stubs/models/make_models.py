@@ -9,9 +9,10 @@ answers from the pixels with ordinary ONNX ops:
 For real use put those real files in models/ beside MelveVo.exe instead.
 
 The "marker" plays a face (and the person): a saturated, pure-coloured rectangle (red, green,
-blue, yellow, ...; max-min of its R,G,B 120 or more) on an unsaturated picture (grey, black,
-white). Each marker is one face box with five landmarks; its hue decides who it is (hues 60
-or more degrees apart are different people); the matte is 1 on saturated pixels.
+blue, ...; max-min of its R,G,B 120 or more) on an unsaturated picture (grey, black,
+white). Each marker is one face box with five landmarks; its hue decides who it is (hues 90
+or more degrees apart are different people: red, green and blue are three); the matte is 1 on
+saturated pixels.
 Make markers at least 1/30 of the picture's width across, and keep that much gap between them.
 
 Usage: /usr/bin/python3 make_models.py OUT_DIR   (needs Debian's python3-onnx)
