@@ -200,7 +200,7 @@ public class CameraTests
     // A failure on the lane (here a frame consumer that throws) drops the link; it comes back by
     // itself, and at once on RetryNow.
     [Fact]
-    public void ReconnectsAfterAFailure()
+    public Task ReconnectsAfterAFailure() => Task.Run(() =>
     {
         using var live = new LiveDir();
         var cam = Connected();
@@ -223,7 +223,7 @@ public class CameraTests
             Assert.True(WaitFor(() => cam.LiveFps > 0));
         }
         finally { cam.SetEnabled(false); }
-    }
+    });
 
     // A chosen camera that cannot be reached (not attached, or no WPD at all under plain Wine):
     // the lane says so, and every command still answers at once.

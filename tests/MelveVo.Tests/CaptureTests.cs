@@ -95,17 +95,17 @@ public class CaptureTests : IDisposable
     static string Csvc(PictureSource src) => Status(src).GetProperty("csvc").GetString()!;
 
     [Fact]
-    public void Devices_AreTheFoldersButNotOurOwnCamera()
+    public Task Devices_AreTheFoldersButNotOurOwnCamera() => Task.Run(() =>
     {
         var b = Card("Cam B", ("a.png", Pic(64, 48)));
         var a = Card("Cam A", ("a.png", Pic(64, 48)));
         Card("BrileTia Camera", ("a.png", Pic(64, 48)));
         var list = CaptureService.ListDevices(true);
         Assert.Equal(new[] { ("Cam A", a), ("Cam B", b) }, list.Select(d => (d.Name, d.Id)));
-    }
+    });
 
     [Fact]
-    public void Formats_BiggestFirst_DefaultUpTo1080p60_ElseSmallest()
+    public Task Formats_BiggestFirst_DefaultUpTo1080p60_ElseSmallest() => Task.Run(() =>
     {
         var big = Card("Big", ("1.png", Pic(2560, 1440)), ("2.jpg", Pic(1280, 720)));
         var uhd = Card("Uhd", ("1.png", Pic(3840, 2160)));
@@ -115,10 +115,10 @@ public class CaptureTests : IDisposable
         Assert.Equal("1280x720@60|RGB24", CaptureService.DefaultFormatKey(big));
         Assert.Equal("3840x2160@60|RGB24", CaptureService.DefaultFormatKey(uhd));
         Assert.Empty(CaptureService.ListFormats(Path.Combine(root, "nothing")));
-    }
+    });
 
     [Fact]
-    public void Chosen_FramesArriveAtItsFormatAndRate()
+    public Task Chosen_FramesArriveAtItsFormatAndRate() => Task.Run(() =>
     {
         var (src, cap, _) = Join(Card("Cam", ("a.png", Pic(640, 360))), "640x360@30|RGB32");
         Assert.True(Until(() => src.CaptureActive));
@@ -131,28 +131,28 @@ public class CaptureTests : IDisposable
         Assert.InRange(cap.Fps, 24, 36);
         using var held = src.Acquire();
         Assert.Equal(0xD8, held!.ToJpeg(320, 80)[1]);
-    }
+    });
 
     [Fact]
-    public void Thumbnail_OfAnotherCardIsAJpeg_OfAGoneOneIsGone()
+    public Task Thumbnail_OfAnotherCardIsAJpeg_OfAGoneOneIsGone() => Task.Run(() =>
     {
         var (jpg, err) = CaptureService.Thumbnail(Card("Other", ("a.png", Pic(800, 600))), new Settings());
         Assert.Null(err);
         using (var img = Image.FromStream(new MemoryStream(jpg!))) Assert.Equal(320, img.Width);
         Assert.Equal("gone", CaptureService.Thumbnail(Path.Combine(root, "nothing"), new Settings()).error);
-    }
+    });
 
     [Fact]
-    public void BlackPicture_IsNoSignalAfterAboutTwoSeconds()
+    public Task BlackPicture_IsNoSignalAfterAboutTwoSeconds() => Task.Run(() =>
     {
         var (src, _, _) = Join(Card("Dark", ("a.png", Pic(320, 240, black: true))));
         Assert.True(Until(() => src.CaptureActive));
         Assert.Equal("ok", Csvc(src));
         Assert.True(Until(() => Csvc(src) == "noSignal"));
-    }
+    });
 
     [Fact]
-    public void SilentCardIsNoSignal_RemovedCardIsUnplugged()
+    public Task SilentCardIsNoSignal_RemovedCardIsUnplugged() => Task.Run(() =>
     {
         var dir = Card("Cam", ("a.png", Pic(320, 240)));
         var (src, cap, _) = Join(dir);
@@ -168,10 +168,10 @@ public class CaptureTests : IDisposable
         Assert.True(Until(() => src.CaptureActive));
         Directory.Delete(dir2, true);
         Assert.True(Until(() => Csvc(src) == "unplugged"));
-    }
+    });
 
     [Fact]
-    public void None_ClearsTheChoiceAndClosesTheCard()
+    public Task None_ClearsTheChoiceAndClosesTheCard() => Task.Run(() =>
     {
         var (src, cap, s) = Join(Card("Cam", ("a.png", Pic(320, 240))));
         Assert.True(Until(() => src.CaptureActive));
@@ -183,7 +183,7 @@ public class CaptureTests : IDisposable
         Thread.Sleep(500);
         Assert.Equal(last, cap.LastFrameAt);
         Assert.Equal("none", src.CameraStatus());
-    }
+    });
 
     [Theory]
     [InlineData("a.png", "RGB24")]   // bare DIB, 24-bit bottom-up, padded rows

@@ -80,7 +80,7 @@ public class FaceTests
     }
 
     [Fact]
-    public void Job33_FindsLearnsAndRecognisesTheMarker()
+    public Task Job33_FindsLearnsAndRecognisesTheMarker() => Task.Run(() =>
     {
         using var rig = new Rig(fx => { fx.AwayStandby = true; }, (Me, 100, 100));
         var f = rig.Faces;
@@ -106,10 +106,10 @@ public class FaceTests
         Assert.True(f.Faces.Single(s => s.Box.X < 300).IsMe);
         var hide = Assert.Single(f.HideRegions);
         Assert.True(hide.Contains(f.Faces.Single(s => !s.IsMe).Box) && !hide.Contains(150 + 45, 150 + 45));
-    }
+    });
 
     [Fact]
-    public void Job32_AwayStandUpAndSeat()
+    public Task Job32_AwayStandUpAndSeat() => Task.Run(() =>
     {
         using var rig = new Rig(fx => { fx.AwayStandby = true; fx.AwayDelay = 1; fx.StandUp = true; }, (Me, 300, 240));
         var f = rig.Faces;
@@ -131,7 +131,7 @@ public class FaceTests
         var gone = DateTime.UtcNow;
         Wait(() => f.Reason == "away", "no marker is away");
         Assert.True((DateTime.UtcNow - gone).TotalSeconds > 1, "not before AwayDelay");
-    }
+    });
 
     // Mean brightness step between neighbours along a row of the output's preview: the stripes' edges.
     static int Edges(Compositor c, int y, int x0, int x1)
@@ -141,7 +141,7 @@ public class FaceTests
     }
 
     [Fact]
-    public void Job34_MatteIsTheMarkedRegion_TheRestBlurs()
+    public Task Job34_MatteIsTheMarkedRegion_TheRestBlurs() => Task.Run(() =>
     {
         using var rig = new Rig(fx => { }, (Me, 100, 100));
         rig.S.Width = 640; rig.S.Height = 360; rig.S.Fps = 10;
@@ -166,10 +166,10 @@ public class FaceTests
         rig.S.Effects.Background = "none";
         Wait(() => seg.Current == null, "matte dropped when blur is off");
         rig.S.Source = "usb"; rig.S.Width = 320; rig.S.Height = 180; rig.S.Fps = 1; comp.Restart();
-    }
+    });
 
     [Fact]
-    public void OthersBeside_HideCoversOrBoth()
+    public Task OthersBeside_HideCoversOrBoth() => Task.Run(() =>
     {
         using var rig = new Rig(fx => { fx.RecognizeMe = true; fx.Others = "both"; }, (Me, 100, 100), (Other, 400, 200));
         rig.S.FaceEmbedding = EmbeddingOf(Me);
@@ -187,10 +187,10 @@ public class FaceTests
         rig.S.Effects.Others = "standby";
         Wait(() => f.Cover, "standby covers at once", 1);
         Assert.Empty(f.HideRegions);
-    }
+    });
 
     [Fact]
-    public void StrangerAlone_NeedsConsentAndCoverOthersAlone()
+    public Task StrangerAlone_NeedsConsentAndCoverOthersAlone() => Task.Run(() =>
     {
         using var rig = new Rig(fx => { fx.StandUp = true; fx.CoverOthersAlone = true; fx.Others = "off"; }, (Other, 300, 150));
         rig.S.FaceEmbedding = EmbeddingOf(Me);
@@ -204,10 +204,10 @@ public class FaceTests
         rig.S.Effects.CoverOthersAlone = false;
         Wait(() => !f.Cover, "not covered without CoverOthersAlone");
         Assert.False(f.MePresent);
-    }
+    });
 
     [Fact]
-    public void Enrol_FailsWithTwoFaces_AndEverythingOffIsLive()
+    public Task Enrol_FailsWithTwoFaces_AndEverythingOffIsLive() => Task.Run(() =>
     {
         using var rig = new Rig(fx => { fx.AwayStandby = true; fx.AwayDelay = 0; }, (Me, 100, 100), (Other, 400, 200));
         var f = rig.Faces;
@@ -222,5 +222,5 @@ public class FaceTests
         Wait(() => f.Reason == "away", "away");
         rig.S.Effects.AwayStandby = false;
         Wait(() => !f.Cover && f.Reason == "" && f.MePresent, "all off: live");
-    }
+    });
 }

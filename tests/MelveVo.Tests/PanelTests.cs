@@ -19,7 +19,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void PictureChoiceCopiesSetsImageAndDropsOlderCopies() => Sta(() =>
+    public Task PictureChoiceCopiesSetsImageAndDropsOlderCopies() => Task.Run(() => Sta(() =>
     {
         string id = "c" + Guid.NewGuid().ToString("N")[..8];
         var s = new Settings();
@@ -66,10 +66,10 @@ public class PanelTests
             File.Delete(otherScreen);
             PanelWindow.DeleteScreenCopies(id, null);
         }
-    });
+    }));
 
     [Fact]
-    public void CloseHidesToTrayUntilReallyCloseAndKeepsBounds() => Sta(() =>
+    public Task CloseHidesToTrayUntilReallyCloseAndKeepsBounds() => Task.Run(() => Sta(() =>
     {
         var s = new Settings();
         using var w = new PanelWindow(s);
@@ -97,5 +97,5 @@ public class PanelTests
         // The next window opens where the last one was.
         using var again = new PanelWindow(s);
         Assert.Equal(bounds, again.Bounds);
-    });
+    }));
 }

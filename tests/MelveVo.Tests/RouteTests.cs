@@ -10,28 +10,28 @@ public class RouteTests
     static string Str(JsonElement e, string name) => e.GetProperty(name).GetString()!;
 
     [Fact]
-    public void EffectsSetByNameClampNumbersAndCarryTheRuleToggles()
+    public Task EffectsSetByNameClampNumbersAndCarryTheRuleToggles() => Task.Run(() =>
     {
         var (st, fx) = A.Post("/api/effects", new { awayStandby = true, awayDelay = 99, background = "blur", faceFx = "sparkles", unknown = 1 });
         Assert.Equal(200, st);
-        Assert.Equal((60.0, "blur", "none"), (fx.GetProperty("AwayDelay").GetDouble(), Str(fx, "Background"), Str(fx, "FaceFx")));
+        Assert.Equal((60.0, "blur", "none"), (fx.GetProperty("awayDelay").GetDouble(), Str(fx, "background"), Str(fx, "faceFx")));
         Assert.Equal("away", A.Settings.Rules.Away);
         A.Post("/api/effects", new { awayStandby = false, background = "none" });
         Assert.Equal("", A.Settings.Rules.Away);
-        Assert.False(A.Get("/api/effects").GetProperty("AwayStandby").GetBoolean());
-    }
+        Assert.False(A.Get("/api/effects").GetProperty("awayStandby").GetBoolean());
+    });
 
     [Fact]
-    public void BrandTitleLogoUploadAndResets()
+    public Task BrandTitleLogoUploadAndResets() => Task.Run(() =>
     {
         var (_, b) = A.Post("/api/brand", new { title = "  Late show  ", logoFile = @"C:\windows\win.ini" });
-        Assert.Equal("Late show", Str(b, "Title"));
-        Assert.Equal(JsonValueKind.Null, b.GetProperty("LogoFile").ValueKind);
+        Assert.Equal("Late show", Str(b, "title"));
+        Assert.Equal(JsonValueKind.Null, b.GetProperty("logoFile").ValueKind);
 
         byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
         var body = new ByteArrayContent(png);
         body.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-        Assert.EndsWith("logo.png", Str(JsonDocument.Parse(A.Http.PostAsync("/api/brand/logo", body).Result.Content.ReadAsStringAsync().Result).RootElement, "LogoFile"));
+        Assert.EndsWith("logo.png", Str(JsonDocument.Parse(A.Http.PostAsync("/api/brand/logo", body).Result.Content.ReadAsStringAsync().Result).RootElement, "logoFile"));
         var served = A.Http.GetAsync("/api/brand/logo").Result;
         Assert.Equal("image/png", served.Content.Headers.ContentType!.MediaType);
         Assert.Equal(png, served.Content.ReadAsByteArrayAsync().Result);
@@ -42,11 +42,11 @@ public class RouteTests
 
         A.Post("/api/brand/logo-reset");
         Assert.Equal("image/svg+xml", A.Http.GetAsync("/api/brand/logo").Result.Content.Headers.ContentType!.MediaType);
-        Assert.Equal("", Str(A.Post("/api/brand/reset").body, "Title"));
-    }
+        Assert.Equal("", Str(A.Post("/api/brand/reset").body, "title"));
+    });
 
     [Fact]
-    public void ShareAppliesGoodFieldsAndNamesTheBadOne()
+    public Task ShareAppliesGoodFieldsAndNamesTheBadOne() => Task.Run(() =>
     {
         var (st, ok) = A.Post("/api/share", new { place = "top-left", size = 5, x = -2, border = false });
         Assert.Equal(200, st);
@@ -56,10 +56,10 @@ public class RouteTests
         Assert.Equal("bad place", Str(res, "error"));
         Assert.True(res.GetProperty("share").GetProperty("swap").GetBoolean());
         A.Post("/api/share", new { swap = false });
-    }
+    });
 
     [Fact]
-    public void StandbyAndShowScreen()
+    public Task StandbyAndShowScreen() => Task.Run(() =>
     {
         Assert.Equal("brb", Str(A.Post("/api/screen/show/brb").body, "active"));
         Assert.Equal("brb", A.Settings.LastScreen);
@@ -69,12 +69,12 @@ public class RouteTests
         Assert.Equal("brb", A.Settings.ActiveScreen);
         Assert.Equal(404, A.Post("/api/screen/show/nope").status);
         A.Post("/api/screen/show/live");
-    }
+    });
 
     [Fact]
-    public void ScreensAddOrderEditResetAndDelete()
+    public Task ScreensAddOrderEditResetAndDelete() => Task.Run(() =>
     {
-        var id = Str(A.Post("/api/screens/add", new { nameEn = "Lunch run" }).body, "Id");
+        var id = Str(A.Post("/api/screens/add", new { nameEn = "Lunch run" }).body, "id");
         var s = A.Settings.FindScreen(id)!;
         Assert.Equal(("mine", "Lunch run", "Lunch run", "minimal"), (s.Group, s.NameAr, s.TitleEn, s.Look));
 
@@ -88,19 +88,19 @@ public class RouteTests
         Assert.Equal(("blur", 600, 60), (s.Look, s.TimerMinutes, s.TitleEn.Length));
 
         A.Post("/api/screens/brb", new { titleEn = "Out" });
-        Assert.Equal("BE RIGHT BACK", Str(A.Post("/api/screens/brb/reset").body, "TitleEn"));
+        Assert.Equal("BE RIGHT BACK", Str(A.Post("/api/screens/brb/reset").body, "titleEn"));
         Assert.Equal(400, A.Post($"/api/screens/{id}/reset").status);
 
         Assert.Equal(400, (int)A.Http.DeleteAsync("/api/screens/brb").Result.StatusCode);
         Assert.Equal(200, (int)A.Http.DeleteAsync($"/api/screens/{id}").Result.StatusCode);
         Assert.Null(A.Settings.FindScreen(id));
-    }
+    });
 
     [Fact]
-    public void RulesHotkeysLanguageGenderAndTint()
+    public Task RulesHotkeysLanguageGenderAndTint() => Task.Run(() =>
     {
         var rules = A.Post("/api/rules", new { away = "brb", stranger = "nope", longAwayMinutes = 12.6 }).body;
-        Assert.Equal(("brb", "", 13), (Str(rules, "Away"), Str(rules, "Stranger"), rules.GetProperty("LongAwayMinutes").GetInt32()));
+        Assert.Equal(("brb", "", 13), (Str(rules, "away"), Str(rules, "stranger"), rules.GetProperty("longAwayMinutes").GetInt32()));
         Assert.True(A.Settings.Effects.AwayStandby);
         A.Post("/api/rules", new { away = "" });
 
@@ -120,5 +120,5 @@ public class RouteTests
         var tint = A.Post("/api/tint", new { mode = "color", hue = 480, strength = 3, tintCustom = true }).body;
         Assert.Equal(("color", 120, 1.0, "#00FF00"), (Str(tint, "mode"), tint.GetProperty("hue").GetInt32(), tint.GetProperty("strength").GetDouble(), Str(tint, "accentHex")));
         A.Post("/api/tint", new { mode = "mono", hue = Tint.DefaultHue, strength = 0.6, tintCustom = false });
-    }
+    });
 }

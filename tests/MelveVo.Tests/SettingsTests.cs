@@ -8,7 +8,7 @@ public class SettingsTests
     static string FileOf(string name) => Path.Combine(Settings.Dir, name);
 
     [Fact]
-    public void ABrokenFileIsKeptAsideAndDefaultsLoad()
+    public Task ABrokenFileIsKeptAsideAndDefaultsLoad() => Task.Run(() =>
     {
         Directory.CreateDirectory(Settings.Dir);
         File.WriteAllText(FileOf("settings.json"), "{ not json");
@@ -16,10 +16,10 @@ public class SettingsTests
         Assert.Equal((1280, 720, 30), (s.Width, s.Height, s.Fps));
         Assert.Equal(27, s.Screens.Count);
         Assert.Equal("{ not json", File.ReadAllText(FileOf("settings.broken.json")));
-    }
+    });
 
     [Fact]
-    public void LoadBringsEverySavedFieldBackIntoRange()
+    public Task LoadBringsEverySavedFieldBackIntoRange() => Task.Run(() =>
     {
         Directory.CreateDirectory(Settings.Dir);
         File.WriteAllText(FileOf("settings.json"), """
@@ -43,10 +43,10 @@ public class SettingsTests
         Assert.Equal((false, "bottom-right", 1.0, -0.5), (s.Share.On, s.Share.Place, s.Share.Size, s.Share.X));
         Assert.Equal(("mono", 330, 1.0), (s.Tint.Mode, s.Tint.Hue, s.Tint.Strength));
         Assert.Equal(("none", "none", "hide"), (s.Effects.FaceFx, s.Effects.Background, s.Effects.Others));
-    }
+    });
 
     [Fact]
-    public void SavedChoicesComeBack()
+    public Task SavedChoicesComeBack() => Task.Run(() =>
     {
         var s = new Settings { Width = 1920, Height = 1080, Mirror = true, ScreenLang = "en" };
         s.ClampScreens();
@@ -54,10 +54,10 @@ public class SettingsTests
         s.Save();
         var back = Settings.Load();
         Assert.Equal((1920, 1080, true, "en", "Night show"), (back.Width, back.Height, back.Mirror, back.ScreenLang, back.Brand.Title));
-    }
+    });
 
     [Fact]
-    public void TheAutostartEntryStartsThisCopyInTheTray()
+    public Task TheAutostartEntryStartsThisCopyInTheTray() => Task.Run(() =>
     {
         try
         {
@@ -67,5 +67,5 @@ public class SettingsTests
         }
         finally { Settings.StartWithWindows = false; }
         Assert.False(Settings.StartWithWindows);
-    }
+    });
 }

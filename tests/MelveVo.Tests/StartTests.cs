@@ -35,38 +35,38 @@ public class StartTests
     }
 
     [Fact]
-    public void NormalStartRegistersTheCameraAndShowsTheWindow() => Run("", p =>
+    public Task NormalStartRegistersTheCameraAndShowsTheWindow() => Task.Run(() => Run("", p =>
     {
         Assert.Contains(LogOf(), l => l.EndsWith("MelveVo camera registered"));
         using var k = Registry.CurrentUser.OpenSubKey($@"Software\Classes\CLSID\{VirtualCamera.Clsid}\InprocServer32");
         Assert.NotNull(k);
         Assert.True(App.Wait(() => WindowShown(p)));
-    });
+    }));
 
     [Fact]
-    public void TrayStartStaysHiddenUntilASecondLaunchAsksForTheWindow() => Run("--tray", p =>
+    public Task TrayStartStaysHiddenUntilASecondLaunchAsksForTheWindow() => Task.Run(() => Run("--tray", p =>
     {
         Thread.Sleep(1500);
         Assert.False(WindowShown(p));
         var second = Launch("");
         Assert.True(second.WaitForExit(20000));
         Assert.True(App.Wait(() => WindowShown(p)));
-    });
+    }));
 
     [Fact]
-    public void HeadlessStartServesThePanelWithoutAWindow() => Run("--headless", p =>
+    public Task HeadlessStartServesThePanelWithoutAWindow() => Task.Run(() => Run("--headless", p =>
     {
         Thread.Sleep(1500);
         Assert.False(WindowShown(p));
         Assert.False(State().GetProperty("payload").GetProperty("usbOff").GetBoolean());
-    });
+    }));
 
     [Fact]
-    public void NoUsbStartKeepsTheSonyLaneOff() => Run("--headless --no-usb", p =>
-        Assert.True(State().GetProperty("payload").GetProperty("usbOff").GetBoolean()));
+    public Task NoUsbStartKeepsTheSonyLaneOff() => Task.Run(() => Run("--headless --no-usb", p =>
+        Assert.True(State().GetProperty("payload").GetProperty("usbOff").GetBoolean())));
 
     [Fact]
-    public void UninstallRemovesTheCameraAndTheAutostart()
+    public Task UninstallRemovesTheCameraAndTheAutostart() => Task.Run(() =>
     {
         VirtualCamera.Register();
         Settings.StartWithWindows = true;
@@ -74,5 +74,5 @@ public class StartTests
         Assert.True(p.WaitForExit(30000));
         Assert.Null(Registry.CurrentUser.OpenSubKey($@"Software\Classes\CLSID\{VirtualCamera.Clsid}"));
         Assert.False(Settings.StartWithWindows);
-    }
+    });
 }

@@ -10,6 +10,8 @@ using Microsoft.Extensions.Hosting;
 using Xunit;
 
 // The services share one settings file and one set of static state (hotkeys, the mic guard).
+// Every test hands back a Task: under Wine a second exception thrown out of a reflection call
+// hangs the process, so a failure has to reach xunit inside a Task.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>The services joined as Program.Main joins them, with the web panel on a port of its own.
