@@ -33,8 +33,6 @@ prefix() {
     done
   fi
   bash stubs/sony-camera/build.sh register
-  # The wineserver these started has no display; the program's must start with Xvfb's.
-  wineserver -w
 }
 
 case $what in
@@ -43,6 +41,8 @@ test)
   dotnet publish tests/MelveVo.Tests/MelveVo.Tests.csproj -c Release -v q -nologo || exit 1
   prefix "$(mktemp -d)/wine"
   log=$(mktemp)
+  # The wineserver the setup started has no display; the program's must start with Xvfb's.
+  wineserver -w
   # A test run that hangs is ended rather than left to block CI.
   timeout 1800 xvfb-run -a wine "$out/MelveVo.Tests.exe" > "$log" 2>&1
   rc=$?
@@ -64,6 +64,7 @@ start)
   export MELVEVO_SONY_DIR=$(winepath -w "${MELVEVO_SONY_DIR:-$home/sony}")
   export MELVEVO_VCAM_BMP=$(winepath -w "${MELVEVO_VCAM_BMP:-$home/camera.bmp}")
   echo "MelveVo: http://localhost:5270 (log: $home/melvevo.log)"
+  wineserver -w
   if [ -n "${DISPLAY:-}" ]; then wine "$out/MelveVo.exe" "$@" > "$home/melvevo.log" 2>&1
   else xvfb-run -a wine "$out/MelveVo.exe" "$@" > "$home/melvevo.log" 2>&1; fi
   ;;
