@@ -28,7 +28,7 @@ static class Rig
     {
         foreach (var card in new[] { "room", "empty", "dark" })
         {
-            Directory.CreateDirectory(Path.Combine(Dir, "cards", card));
+            Directory.CreateDirectory(Card(card));
             using var b = new Bitmap(640, 360);
             using (var g = Graphics.FromImage(b))
             {
@@ -36,7 +36,7 @@ static class Rig
                 if (card != "dark") { g.FillRectangle(Brushes.Silver, 320, 0, 320, 360); g.FillRectangle(Brushes.White, 470, 80, 20, 20); }
                 if (card == "room") g.FillRectangle(Brushes.Red, 280, 200, 80, 100);
             }
-            b.Save(Path.Combine(Dir, "cards", card, "a.png"));
+            b.Save(Path.Combine(Card(card), "a.png"));
         }
         var cam = new CameraService { Disabled = true };
         var cap = new CaptureService(S);
@@ -48,16 +48,18 @@ static class Rig
     }
 
     // Back to the plain live room.
-    public static void Live(string card = "room")
+    public static void Live()
     {
         // Other tests may point these elsewhere.
         Environment.SetEnvironmentVariable("MELVEVO_CAPTURE_DIR", Path.Combine(Dir, "cards"));
         Environment.SetEnvironmentVariable("MELVEVO_VCAM_BMP", Viewer);
-        S.CaptureId = Path.Combine(Dir, "cards", card);
+        S.CaptureId = Card("room");
         S.ActiveScreen = ""; S.Mirror = false; S.HideAreas = []; S.Effects.Background = "none";
         S.Rules = new Rules(); S.SyncRuleFlags(); S.Share.On = false; S.Tint = new Tint();
         Assert.True(Wait(() => C.ShownId == "" && C.ShowingLive && Shows(b => Near(b.GetPixel(540, 300), 190)), 15000));
     }
+
+    public static string Card(string name) => Path.Combine(Dir, "cards", name);
 
     public static bool Wait(Func<bool> ok, int ms = 8000)
     {
@@ -165,7 +167,7 @@ public class OutputTests
     {
         Live();
         S.Rules.Away = "away"; S.Effects.AwayDelay = 0.3; S.SyncRuleFlags();
-        S.CaptureId = Path.Combine(Dir, "cards", "empty");
+        S.CaptureId = Card("empty");
         Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("away", "away"), 15000));
         Live();
     }
@@ -173,7 +175,8 @@ public class OutputTests
     [Fact] // job 32
     public void NoPictureShowsTheNoSignalScreen()
     {
-        Live("dark");
+        Live();
+        S.CaptureId = Card("dark");
         Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("nosignal", "noSignal") && !C.ShowingLive, 15000));
         Live();
     }
