@@ -191,7 +191,7 @@ public class CaptureTests : IDisposable
     [InlineData("a.jpg", "JPEG")]
     [InlineData("td24.bmp", "RGB24")] // BM file, 24-bit top-down, pixels after a gap
     [InlineData("bu32.bmp", "RGB24")] // BM file, 32-bit bottom-up
-    public void Frames_ComeOutTopDownWhateverTheCardSends(string file, string pixel)
+    public Task Frames_ComeOutTopDownWhateverTheCardSends(string file, string pixel) => Task.Run(() =>
     {
         object pic = file == "td24.bmp" ? BmpFile(30, 20, 24, true, 10) : file == "bu32.bmp" ? BmpFile(30, 20, 32, false, 0) : Pic(30, 20);
         var (src, _, _) = Join(Card("Cam", (file, pic)), "30x20@30|" + pixel);
@@ -202,7 +202,7 @@ public class CaptureTests : IDisposable
         Assert.Equal((30, 20), (bmp.Width, bmp.Height));
         Color top = bmp.GetPixel(15, 4), bottom = bmp.GetPixel(15, 15);
         Assert.True(top.R > 200 && top.B < 60 && bottom.B > 200 && bottom.R < 60, $"{top} {bottom}");
-    }
+    });
 
     [Theory]
     [InlineData("stub")]      // shorter than any header
@@ -211,7 +211,7 @@ public class CaptureTests : IDisposable
     [InlineData("rle")]
     [InlineData("wide")]      // wider than 8192
     [InlineData("truncated")] // rows run past the end
-    public void BadHeaders_AreRefusedAndTheCardIsBadFormat(string kind)
+    public Task BadHeaders_AreRefusedAndTheCardIsBadFormat(string kind) => Task.Run(() =>
     {
         var b = BmpFile(30, 20, 24, false, 0);
         switch (kind)
@@ -227,5 +227,5 @@ public class CaptureTests : IDisposable
         Assert.True(Until(() => cap.State == CaptureState.BadFormat));
         Assert.Equal("badFormat", Csvc(src));
         Assert.Null(src.Acquire());
-    }
+    });
 }

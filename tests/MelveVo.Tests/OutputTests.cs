@@ -82,7 +82,7 @@ static class Rig
 public class OutputTests
 {
     [Fact] // job 30
-    public void ViewerShowsTheOutputAndMirrorFlipsIt()
+    public Task ViewerShowsTheOutputAndMirrorFlipsIt() => Task.Run(() =>
     {
         Live();
         Assert.True(Shows(b => b.Width == 640 && b.Height == 360 && Near(b.GetPixel(100, 50), 70) && Near(b.GetPixel(480, 90), 255)));
@@ -90,10 +90,10 @@ public class OutputTests
         S.Mirror = true;
         Assert.True(Wait(() => Shows(b => Near(b.GetPixel(100, 50), 190) && Near(b.GetPixel(160, 90), 255)), 3000));
         S.Mirror = false;
-    }
+    });
 
     [Fact] // jobs 22, 31: /api/screen/show/brb, then /api/standby/false
-    public void ScreenComesOnWithItsTransitionAndGoesOff()
+    public Task ScreenComesOnWithItsTransitionAndGoesOff() => Task.Run(() =>
     {
         Live();
         var brb = S.FindScreen("brb")!;
@@ -108,10 +108,10 @@ public class OutputTests
         Assert.True(Wait(() => C.ShownId == "" && C.ShownReason == "" && C.ShownSeconds < 1, 2000));
         Assert.True(Wait(() => Shows(b => Near(b.GetPixel(620, 340), 190)), 2000));
         brb.Look = "picture"; brb.Transition = "";
-    }
+    });
 
     [Fact] // job 24
-    public void ThumbShowsLookLanguageTimerClockImageTintAndBrand()
+    public Task ThumbShowsLookLanguageTimerClockImageTintAndBrand() => Task.Run(() =>
     {
         Live();
         var d = new ScreenDef { Id = "t1", TitleAr = "راجع", TitleEn = "BACK" };
@@ -160,29 +160,29 @@ public class OutputTests
             Assert.True(Diff(plain, brand, 0.86f, 0.94f) > 5);
         }
         S.Brand = new Brand();
-    }
+    });
 
     [Fact] // job 32
-    public void CoveredFaceShowsTheRuleScreen()
+    public Task CoveredFaceShowsTheRuleScreen() => Task.Run(() =>
     {
         Live();
         S.Rules.Away = "away"; S.Effects.AwayDelay = 0.3; S.SyncRuleFlags();
         S.CaptureId = Card("empty");
         Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("away", "away"), 15000));
         Live();
-    }
+    });
 
     [Fact] // job 32
-    public void NoPictureShowsTheNoSignalScreen()
+    public Task NoPictureShowsTheNoSignalScreen() => Task.Run(() =>
     {
         Live();
         S.CaptureId = Card("dark");
         Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("nosignal", "noSignal") && !C.ShowingLive, 15000));
         Live();
-    }
+    });
 
     [Fact] // job 35
-    public void HideAreaStrokeCleansItsRegion()
+    public Task HideAreaStrokeCleansItsRegion() => Task.Run(() =>
     {
         Live();
         S.HideAreas = [new MaskStroke { R = 0.03f, P = [[0.75f, 0.25f]] }];
@@ -190,20 +190,20 @@ public class OutputTests
         S.HideAreasOn = false;
         Assert.True(Wait(() => Shows(b => Near(b.GetPixel(480, 90), 255)), 3000));
         S.HideAreasOn = true;
-    }
+    });
 
     [Fact] // job 34
-    public void BlurSoftensTheRoomNotThePerson()
+    public Task BlurSoftensTheRoomNotThePerson() => Task.Run(() =>
     {
         Live();
         S.Effects.Background = "blur";
         // The room's halves run together; the person (the marker) stays red.
         Assert.True(Wait(() => Shows(b => b.GetPixel(316, 50).R > 90 && b.GetPixel(324, 50).R < 170 && b.GetPixel(284, 250) is { R: > 200, G: < 60 }), 20000));
         Live();
-    }
+    });
 
     [Fact] // job 36
-    public void ScreenShareDrawsTheScreenInItsBox()
+    public Task ScreenShareDrawsTheScreenInItsBox() => Task.Run(() =>
     {
         Live();
         Form? f = null;
@@ -227,10 +227,10 @@ public class OutputTests
             Assert.True(Wait(() => Shows(b => b.GetPixel(320, 300) is { R: > 200, G: < 60 } && Near(b.GetPixel(40, 30), 70)), 5000));
         }
         finally { S.Share = new Share(); f!.Invoke(f.Hide); }
-    }
+    });
 
     [Fact] // job 27
-    public void PreviewJpegFollowsTheOutput()
+    public Task PreviewJpegFollowsTheOutput() => Task.Run(() =>
     {
         Live();
         long n = Interlocked.Read(ref C.PreviewCounter);
@@ -238,10 +238,10 @@ public class OutputTests
         using var b = new Bitmap(new MemoryStream(C.PreviewJpeg!));
         Assert.Equal((640, 360), (b.Width, b.Height));
         Assert.True(Near(b.GetPixel(100, 300), 70) && Near(b.GetPixel(540, 300), 190));
-    }
+    });
 
     [Fact] // jobs 23, 30: /api/output with another size
-    public void RestartTakesTheNewSize()
+    public Task RestartTakesTheNewSize() => Task.Run(() =>
     {
         Live();
         S.Width = 1280; S.Height = 720;
@@ -250,10 +250,10 @@ public class OutputTests
         S.Width = 640; S.Height = 360;
         C.Restart();
         Assert.True(Wait(() => Shows(b => b.Width == 640), 5000));
-    }
+    });
 
     [Fact] // job 21: Media Foundation's MP4 writer is missing under Wine
-    public void RecordingTakesTheOutputFrames()
+    public Task RecordingTakesTheOutputFrames() => Task.Run(() =>
     {
         Live();
         string r = C.Recorder.Start(Path.Combine(Dir, "rec"), S.Width, S.Height, S.Fps);
@@ -261,10 +261,10 @@ public class OutputTests
         Thread.Sleep(1500);
         string saved = C.Recorder.Stop();
         Assert.True(new FileInfo(saved["saved:".Length..]).Length > 1000);
-    }
+    });
 
     [Fact] // job 15: /api/brand/preview
-    public void PreviewTransitionShowsTheLastScreenAndReturns()
+    public Task PreviewTransitionShowsTheLastScreenAndReturns() => Task.Run(() =>
     {
         Live();
         S.LastScreen = "tea";
@@ -272,10 +272,10 @@ public class OutputTests
         Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("tea", "preview"), 2000));
         Assert.True(Wait(() => C.ShownId == "" && C.ShowingLive, 6000));
         Assert.Equal("", S.ActiveScreen);
-    }
+    });
 
     [Fact]
-    public void RulePrecedence()
+    public Task RulePrecedence() => Task.Run(() =>
     {
         var s = new Settings { Screens = Settings.DefaultScreens() };
         s.Rules = new Rules { Away = "away", StandUp = "brb", Stranger = "privacy", LongAwayScreen = "sleep", LongAwayMinutes = 10 };
@@ -292,10 +292,10 @@ public class OutputTests
         Assert.Equal(("", ""), Pick(s, false, "stranger", 0));
         Assert.Equal(("", ""), Pick(s, true, "", 0));
         Assert.Equal(("away", "away"), Pick(s, false, "away", 9999));
-    }
+    });
 
     [Fact]
-    public void TimerCountsUpOrDownToZero()
+    public Task TimerCountsUpOrDownToZero() => Task.Run(() =>
     {
         ScreenDef up = new(), down = new() { TimerMinutes = 5 };
         Assert.Equal("00:00", TimerText(up, 0.4));
@@ -304,5 +304,5 @@ public class OutputTests
         Assert.Equal("05:00", TimerText(down, 0));
         Assert.Equal("03:59", TimerText(down, 61));
         Assert.Equal("00:00", TimerText(down, 400));
-    }
+    });
 }
