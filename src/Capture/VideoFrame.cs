@@ -71,7 +71,10 @@ public sealed class VideoFrame : IDisposable
         using var g = Graphics.FromImage(bmp);
         g.InterpolationMode = InterpolationMode.Bilinear;
         g.PixelOffsetMode = PixelOffsetMode.Half;
-        g.DrawImage(full, 0, 0, width, height);
+        // Edge pixels are mirrored outward, so the filter blends no dark border into the picture.
+        using var wrap = new ImageAttributes();
+        wrap.SetWrapMode(WrapMode.TileFlipXY);
+        g.DrawImage(full, new Rectangle(0, 0, width, height), 0, 0, full.Width, full.Height, GraphicsUnit.Pixel, wrap);
         return bmp;
     }
 
