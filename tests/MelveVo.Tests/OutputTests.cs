@@ -56,7 +56,8 @@ static class Rig
         S.CaptureId = Card("room");
         S.ActiveScreen = ""; S.Mirror = false; S.HideAreas = []; S.Effects.Background = "none";
         S.Rules = new Rules(); S.SyncRuleFlags(); S.Share.On = false; S.Tint = new Tint();
-        Assert.True(Wait(() => C.ShownId == "" && C.ShowingLive && Shows(b => Near(b.GetPixel(540, 300), 190)), 15000));
+        // Past the last screen's leaving transition, too: the viewer file may still be older than it.
+        Assert.True(Wait(() => C.ShownId == "" && C.ShowingLive && C.ShownSeconds > 0.8 && Shows(b => Near(b.GetPixel(540, 300), 190)), 15000));
     }
 
     public static string Card(string name) => Path.Combine(Dir, "cards", name);
