@@ -132,11 +132,18 @@ public sealed class VideoFrame : IDisposable
     public byte[] ToJpeg(int width, int quality)
     {
         using var bmp = Scaled(width);
+        return Jpeg(bmp, Math.Clamp(quality, 1, 100));
+    }
+
+    static readonly ImageCodecInfo JpegCodec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+
+    /// <summary>A bitmap as a JPEG at the given quality (frames, the output's preview, thumbnails).</summary>
+    public static byte[] Jpeg(Bitmap b, int quality)
+    {
         using var ms = new MemoryStream();
-        var enc = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         using var ep = new EncoderParameters(1);
-        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
-        bmp.Save(ms, enc, ep);
+        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+        b.Save(ms, JpegCodec, ep);
         return ms.ToArray();
     }
 }

@@ -144,7 +144,7 @@ public sealed class Compositor
                     lastPreview = now;
                     using var small = new Bitmap(640, 640 * H / W, PixelFormat.Format24bppRgb);
                     using (var g = Graphics.FromImage(small)) { g.InterpolationMode = InterpolationMode.Bilinear; g.DrawImage(frame, new Rectangle(0, 0, small.Width, small.Height)); }
-                    PreviewJpeg = Jpeg(small, 75);
+                    PreviewJpeg = VideoFrame.Jpeg(small, 75);
                     Interlocked.Increment(ref PreviewCounter);
                 }
 
@@ -549,16 +549,6 @@ public sealed class Compositor
         using var bg = Background(s, frozen, w, h);
         using var bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb);
         DrawScreen(bmp, s, bg, frozen, 0);
-        return Jpeg(bmp, 85);
-    }
-
-    static readonly ImageCodecInfo JpegCodec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-    static byte[] Jpeg(Bitmap b, int quality)
-    {
-        using var ms = new MemoryStream();
-        using var ep = new EncoderParameters(1);
-        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-        b.Save(ms, JpegCodec, ep);
-        return ms.ToArray();
+        return VideoFrame.Jpeg(bmp, 85);
     }
 }
