@@ -98,23 +98,8 @@ public sealed class VideoFrame : IDisposable
         return bmp;
     }
 
-    /// <summary>An almost black picture: what a card sends when nothing is plugged into it.</summary>
-    public bool IsFlat()
-    {
-        if (pixels == null)
-        {
-            using var small = Scaled(64);
-            var d = small.LockBits(new Rectangle(0, 0, small.Width, small.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            try
-            {
-                var buf = new byte[d.Stride * small.Height];
-                Marshal.Copy(d.Scan0, buf, 0, buf.Length);
-                return Dark(buf, small.Width, small.Height, d.Stride);
-            }
-            finally { small.UnlockBits(d); }
-        }
-        return Dark(pixels, w, h, stride);
-    }
+    /// <summary>An almost black raw picture: what a card sends when nothing is plugged into it.</summary>
+    public bool IsFlat() => Dark(pixels!, w, h, stride);
 
     // Samples about 64x64 points; one clearly lit point means there is a picture.
     static bool Dark(byte[] p, int w, int h, int stride)

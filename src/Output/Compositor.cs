@@ -100,6 +100,8 @@ public sealed class Compositor
                 Log?.Invoke(vcam != IntPtr.Zero ? $"Output {W}x{H} at {fps} fps" : "Virtual camera driver missing - output to the preview only");
             }
             catch (Exception e) { Log?.Invoke("Virtual camera failed: " + e.Message); }
+            // A recording can't take frames of another size or rate: it is saved and goes on in a new file.
+            if (Recorder.Active && !Recorder.Matches(W, H, fps)) { Recorder.Stop(); Recorder.Start(settings.VideoFolder, W, H, fps); }
 
             // The driver and the recorder take packed top-down BGR rows.
             var packed = new byte[W * H * 3];
@@ -177,7 +179,8 @@ public sealed class Compositor
             return (r.LongAwayScreen, "longAway");
         return cover switch
         {
-            "stranger" => Rule(r.Stranger, "stranger"),
+            // "standby" and "both" cover others beside you with no Stranger rule: the privacy screen.
+            "stranger" => Rule(r.Stranger is "" ? "privacy" : r.Stranger, "stranger"),
             "standUp" => Rule(r.StandUp, "standUp"),
             "away" => Rule(r.Away, "away"),
             _ => ("", ""),

@@ -139,7 +139,9 @@ document.addEventListener('change', async e => {
 });
 document.addEventListener('click', e => {
   const b = e.target.closest('[data-act]');
-  if (b && (!b.dataset.confirm || confirm(b.dataset.confirm))) post(b.dataset.act);
+  if (!b || (b.dataset.confirm && !confirm(b.dataset.confirm))) return;
+  // "No camera" changes what both camera lists show.
+  post(b.dataset.act).then(() => b.dataset.act === '/api/cameras/none' && (loadCams(), loadUsb()));
 });
 
 // ----- Screens -----------------------------------------------------------------
@@ -248,10 +250,10 @@ async function loadCams(refresh) {
     if (d.kind === 'webcam') {
       const img = h('img', 'thumb');
       img.alt = 'busy or no picture';
-      img.src = `/api/source/thumb?id=${encodeURIComponent(d.id)}&t=${Date.now()}`;
       sel = h('select');
       sel.append(new Option('Automatic format', ''));
       c.append(img, sel);
+      camThumb(img, d.id);
       getJson(`/api/source/formats?id=${encodeURIComponent(d.id)}`).then(fm => {
         if (!fm) return;
         for (const f of fm.formats) sel.append(new Option(f.label || f.key, f.key));
@@ -266,6 +268,13 @@ async function loadCams(refresh) {
     }));
     box.append(c);
   }
+}
+
+// 423: the card has no picture yet (or is busy), so it is asked again while the card is listed; 404: gone.
+async function camThumb(img, id) {
+  const r = await fetch(`/api/source/thumb?id=${encodeURIComponent(id)}&t=${Date.now()}`).catch(() => null);
+  if (r && r.ok) img.src = URL.createObjectURL(await r.blob());
+  else if (r && r.status === 423 && img.isConnected) setTimeout(() => camThumb(img, id), 1000);
 }
 
 async function loadUsb(refresh) {

@@ -173,16 +173,16 @@ public class CaptureTests : IDisposable
     [Fact]
     public Task None_ClearsTheChoiceAndClosesTheCard() => Task.Run(() =>
     {
-        var (src, cap, s) = Join(Card("Cam", ("a.png", Pic(320, 240))));
-        Assert.True(Until(() => src.CaptureActive));
-        // what POST /api/cameras/none does to the capture lane
-        s.CaptureId = ""; s.CaptureName = ""; s.CaptureWidth = 0; s.CaptureHeight = 0; s.CaptureFps = 0; s.CapturePixelFormat = "";
-        src.Reset();
-        Assert.True(Until(() => cap.State == CaptureState.Off));
-        var last = cap.LastFrameAt;
+        var a = App.Shared;
+        a.Settings.UsbCameraId = "sony"; a.Settings.Source = "capture"; a.Settings.CaptureId = Card("Cam", ("a.png", Pic(320, 240)));
+        Assert.True(Until(() => a.Picture.CaptureActive));
+        a.Post("/api/cameras/none");
+        Assert.True(Until(() => a.Capture.State == CaptureState.Off));
+        var last = a.Capture.LastFrameAt;
         Thread.Sleep(500);
-        Assert.Equal(last, cap.LastFrameAt);
-        Assert.Equal("none", src.CameraStatus());
+        Assert.Equal(last, a.Capture.LastFrameAt);
+        Assert.Equal("none", a.Picture.CameraStatus());
+        Assert.Equal(("", true), (a.Settings.UsbCameraId, a.Settings.UsbCameraNone));
     });
 
     [Theory]

@@ -71,7 +71,7 @@ public class FaceTests
     static bool OneAt(FaceService f, int x, int y) =>
         f.Faces is [var s] && Near(s.Box.X, x * 1.5f) && Near(s.Box.Y, y * 1.5f) && Near(s.Box.Width, 90);
 
-    static float[] EmbeddingOf(Color c)
+    internal static float[] EmbeddingOf(Color c)
     {
         using var ai = new FaceAI(Path.Combine(AppContext.BaseDirectory, "models"));
         using var b = new Bitmap(640, 360);

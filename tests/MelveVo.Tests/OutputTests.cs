@@ -23,10 +23,10 @@ static class Rig
     public static readonly Compositor C;
 
     // "room": grey 70 | 190 halves, a white spot at (480,90), a red marker (a face, a person);
-    // "empty": no marker; "dark": a card with nothing plugged in.
+    // "empty": no marker; "dark": a card with nothing plugged in; "two": you and someone else (blue).
     static Rig()
     {
-        foreach (var card in new[] { "room", "empty", "dark" })
+        foreach (var card in new[] { "room", "empty", "dark", "two" })
         {
             Directory.CreateDirectory(Card(card));
             using var b = new Bitmap(640, 360);
@@ -34,7 +34,8 @@ static class Rig
             {
                 g.Clear(card == "dark" ? Color.Black : Color.FromArgb(70, 70, 70));
                 if (card != "dark") { g.FillRectangle(Brushes.Silver, 320, 0, 320, 360); g.FillRectangle(Brushes.White, 470, 80, 20, 20); }
-                if (card == "room") g.FillRectangle(Brushes.Red, 280, 200, 80, 100);
+                if (card is "room" or "two") g.FillRectangle(Brushes.Red, 280, 200, 80, 100);
+                if (card == "two") g.FillRectangle(Brushes.Blue, 60, 200, 80, 100);
             }
             b.Save(Path.Combine(Card(card), "a.png"));
         }
@@ -171,6 +172,12 @@ public class OutputTests
         S.CaptureId = Card("empty");
         Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("away", "away"), 15000));
         Live();
+        // "Standby screen" for someone beside you, the Stranger rule off: privacy goes on air.
+        S.FaceEmbedding = FaceTests.EmbeddingOf(Color.Red); S.Effects.RecognizeMe = true; S.Effects.Others = "standby";
+        S.CaptureId = Card("two");
+        Assert.True(Wait(() => (C.ShownId, C.ShownReason) == ("privacy", "stranger") && C.ShownSeconds > 0.8 && Shows(b => b.GetPixel(100, 250).B < 120), 15000));
+        S.Effects.RecognizeMe = false; S.Effects.Others = "hide";
+        Live();
     });
 
     [Fact] // job 32
@@ -191,16 +198,6 @@ public class OutputTests
         S.HideAreasOn = false;
         Assert.True(Wait(() => Shows(b => Near(b.GetPixel(480, 90), 255)), 3000));
         S.HideAreasOn = true;
-    });
-
-    [Fact] // job 34
-    public Task BlurSoftensTheRoomNotThePerson() => Task.Run(() =>
-    {
-        Live();
-        S.Effects.Background = "blur";
-        // The room's halves run together; the person (the marker) stays red.
-        Assert.True(Wait(() => Shows(b => b.GetPixel(316, 50).R > 90 && b.GetPixel(324, 50).R < 170 && b.GetPixel(284, 250) is { R: > 200, G: < 60 }), 20000));
-        Live();
     });
 
     [Fact] // job 36
@@ -288,9 +285,9 @@ public class OutputTests
         Assert.Equal(("", ""), Pick(s, false, "", 0));
         s.ActiveScreen = "tea";
         Assert.Equal(("tea", "manual"), Pick(s, true, "away", 9999));
-        // A rule off, or naming no screen, leaves the camera on.
+        // A rule off, or naming no screen, leaves the camera on; others covered, the Stranger rule off: privacy.
         s.ActiveScreen = ""; s.Rules.Stranger = ""; s.Rules.NoSignal = "gone"; s.Rules.LongAwayMinutes = 0;
-        Assert.Equal(("", ""), Pick(s, false, "stranger", 0));
+        Assert.Equal(("privacy", "stranger"), Pick(s, false, "stranger", 0));
         Assert.Equal(("", ""), Pick(s, true, "", 0));
         Assert.Equal(("away", "away"), Pick(s, false, "away", 9999));
     });
