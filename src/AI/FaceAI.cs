@@ -18,10 +18,11 @@ public sealed class FaceAI : IDisposable
 
     public FaceAI(string modelDir)
     {
-        // Both sessions share these options.
-        var o = new SessionOptions { IntraOpNumThreads = 4, GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        // Both sessions share these options; the sessions no longer need them once created.
+        using var o = new SessionOptions { IntraOpNumThreads = 4, GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
         det = new InferenceSession(Path.Combine(modelDir, "face_detection_yunet_2023mar.onnx"), o);
-        rec = new InferenceSession(Path.Combine(modelDir, "face_recognition_sface_2021dec.onnx"), o);
+        try { rec = new InferenceSession(Path.Combine(modelDir, "face_recognition_sface_2021dec.onnx"), o); }
+        catch { det.Dispose(); throw; }
         detIn = det.InputMetadata.Keys.First();
         recIn = rec.InputMetadata.Keys.First();
         var dims = det.InputMetadata[detIn].Dimensions;

@@ -69,11 +69,12 @@ public sealed class Segmenter
 
         for (int id = 0; id < 4; id++)                           // each graphics card, in the order windows lists them
         {
+            InferenceSession? s = null;
             try
             {
-                var so = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+                using var so = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
                 so.AppendExecutionProvider_DML(id);
-                var s = new InferenceSession(file, so);
+                s = new InferenceSession(file, so);
                 string inp = s.InputMetadata.Keys.First();
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 for (int i = 0; i < runs; i++)
@@ -90,7 +91,7 @@ public sealed class Segmenter
                 if (ms < best) { backup?.Dispose(); backup = s; best = ms; Device = $"GPU {id}"; }
                 else s.Dispose();
             }
-            catch { break; }                                     // no more graphics chips
+            catch { s?.Dispose(); break; }                       // no more graphics chips, or the probe failed
         }
 
         // The processor is used only when no graphics chip could load and run the probe.
@@ -98,7 +99,8 @@ public sealed class Segmenter
         {
             try
             {
-                backup = new InferenceSession(file, new SessionOptions { IntraOpNumThreads = 8 });
+                using var cpu = new SessionOptions { IntraOpNumThreads = 8 };
+                backup = new InferenceSession(file, cpu);
                 Device = "CPU";
             }
             catch (Exception ex)

@@ -321,9 +321,10 @@ public sealed class CaptureService
             var dev = desc.OpenAsync(chosen, TranscodeFormats.Auto, false, 2,
                 scope => OnBuffer(gen, scope))
                 .WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+            // Held from here, so Close releases a device that opened but failed to start.
+            device = dev;
             dev.StartAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
 
-            device = dev;
             openId = id;
             openKey = WantedKey();
             FrameW = chosen.Width; FrameH = chosen.Height;
@@ -334,7 +335,7 @@ public sealed class CaptureService
         {
             Log?.Invoke("Capture card could not be opened (busy?): " + e.Message);
             State = CaptureState.Busy;
-            device = null;
+            Close();
         }
         finally { openGate.Release(); }
     }

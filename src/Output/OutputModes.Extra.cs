@@ -302,6 +302,8 @@ public sealed class Recorder
             // Frame rate is clamped to 1..120 so that frameTicks, 10,000,000 / fps, never divides
             // by zero; at 30 fps one frame lasts 333,333 ticks of 100 ns.
             w = width; h = height; fps = Math.Clamp(rate, 1, 120); frameNo = 0; lastTs = -1; clock.Restart();
+            // A frame pushed while the last Stop ran may still sit behind its stop marker.
+            while (queue.TryTake(out _)) { }
             Check(MFStartup(0x2_0070, 0)); // MF_VERSION | MFSTARTUP_FULL
 
             Check(MFCreateAttributes(out IMFAttributes attrs, 1));
@@ -344,8 +346,9 @@ public sealed class Recorder
         }
         catch (Exception e)
         {
-            // Clearing the writer keeps Active false, so a failed start leaves Push and Stop as
-            // no-ops.
+            // Releasing and clearing the writer closes the file and keeps Active false, so a
+            // failed start leaves Push and Stop as no-ops.
+            if (writer != null) Marshal.ReleaseComObject(writer);
             writer = null;
             Log?.Invoke("Recording failed: " + e.Message);
             return "recording failed: " + e.Message;
@@ -409,27 +412,33 @@ public sealed class Recorder
             // because Push only queues buffers of w*h*4 bytes, so this exits the loop and ends the
             // thread.
             if (buf.Length == 0) return; // sentinel
+            IMFMediaBuffer? mb = null;
+            IMFSample? sample = null;
             try
             {
-                Check(MFCreateMemoryBuffer(buf.Length, out IMFMediaBuffer mb));
+                Check(MFCreateMemoryBuffer(buf.Length, out mb));
                 Check(mb.Lock(out nint data, out _, out _));
                 Marshal.Copy(buf, 0, data, buf.Length);
                 mb.Unlock();
                 mb.SetCurrentLength(buf.Length);
-                Check(MFCreateSample(out IMFSample sample));
+                Check(MFCreateSample(out sample));
                 sample.AddBuffer(mb);
                 sample.SetSampleTime(ts);
                 sample.SetSampleDuration(frameTicks);
                 Check(writer!.WriteSample(streamIndex, sample));
                 frameNo++;
-                // release the COM objects explicitly rather than leaving them to finalizers
-                Marshal.ReleaseComObject(sample);
-                Marshal.ReleaseComObject(mb);
                 // The pool is capped at four buffers so that bursts of drops do not keep many
                 // frame-sized arrays alive.
                 if (spare.Count < 4) spare.Add(buf);
             }
             catch (Exception e) { Log?.Invoke("Recording frame failed: " + e.Message); }
+            finally
+            {
+                // release the COM objects explicitly rather than leaving them to finalizers, also
+                // when a step failed
+                if (sample != null) Marshal.ReleaseComObject(sample);
+                if (mb != null) Marshal.ReleaseComObject(mb);
+            }
         }
     }
 
